@@ -40,8 +40,9 @@ namespace WLMGS.Tests
         public void Dispose()
         {
             // The watcher outlives the add-in; an empty table keeps it from sending anything.
-            if (Games() != null)
-                Games().Clear();
+            System.Collections.Hashtable games = Games();
+            if (games != null)
+                games.Clear();
         }
 
         [Fact]
