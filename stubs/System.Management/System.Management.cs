@@ -86,7 +86,8 @@ namespace System.Management
                 stopped.Set();
         }
         /// <summary>
-        /// The command line of each process by its id, one string an argument.
+        /// The command line of each process, one string an argument, by its id and command line:
+        /// a process that execs (as a new child does just after fork) ends, and the new program starts.
         /// </summary>
         static Dictionary<string, string[]> Processes()
         {
@@ -98,7 +99,8 @@ namespace System.Management
                     continue;
                 try
                 {
-                    processes[id] = File.ReadAllText(folder + "/cmdline").TrimEnd('\0').Split('\0');
+                    string commandLine = File.ReadAllText(folder + "/cmdline");
+                    processes[id + " " + commandLine] = commandLine.TrimEnd('\0').Split('\0');
                 }
                 catch (IOException)
                 {
