@@ -34,13 +34,14 @@ namespace WLMGS
             public int cbData;
             public int lpData;
         }
-        private int VarPtr(object o)
+        /// <summary>
+        /// The address of o, pinned until the caller frees u.
+        /// </summary>
+        private int VarPtr(object o, out GCHandle u)
         {
-            GCHandle u;
             int res;
             u = GCHandle.Alloc(o, GCHandleType.Pinned);
             res = u.AddrOfPinnedObject().ToInt32();
-            u.Free();
             return res;
         }
         /// <summary>
@@ -55,13 +56,14 @@ namespace WLMGS
             string format = null;
             const string LSTR_BYTE = "{0}";
             int Result = 0;
+            GCHandle pinnedBuffer, pinnedCds;
             // Each "\\0" in the source is a literal backslash followed by a zero, not a NUL, and
             // it acts as the field separator. Field order: category, show flag, "{0}" format,
             // artist, title, an empty field, then format. format is null, so it adds nothing.
             sBuffer = "\\0Games\\0" + System.Math.Abs(Convert.ToInt32(r_bShow)) + "\\0" + LSTR_BYTE + "\\0" + r_sArtist + "\\0" + r_sTitle + "\\0\\0" + format + "\\0";
 
             cds.dwData = 1351;
-            cds.lpData = VarPtr(sBuffer);
+            cds.lpData = VarPtr(sBuffer, out pinnedBuffer);
             // Byte count for UTF-16 text plus a two-byte terminator. A 20-character buffer gives
             // 20 * 2 + 2 = 42.
             cds.cbData = (sBuffer.Length * 2 + 2);
@@ -73,9 +75,11 @@ namespace WLMGS
                 Result = FindWindowEx(0, Result, "MsnMsgrUIManager", null);
                 if (Result > 0)
                 {
-                    SendMessage(Result, WM_COPYDATA, 0, VarPtr(cds));
+                    SendMessage(Result, WM_COPYDATA, 0, VarPtr(cds, out pinnedCds));
+                    pinnedCds.Free();
                 }
             } while (Result != 0);
+            pinnedBuffer.Free();
         }
         MessengerClient messenger;
         GamesDetector gd;
@@ -154,13 +158,14 @@ namespace WLMGS
             public int cbData;
             public int lpData;
         }
-        private int VarPtr(object o)
+        /// <summary>
+        /// The address of o, pinned until the caller frees u.
+        /// </summary>
+        private int VarPtr(object o, out GCHandle u)
         {
-            GCHandle u;
             int res;
             u = GCHandle.Alloc(o, GCHandleType.Pinned);
             res = u.AddrOfPinnedObject().ToInt32();
-            u.Free();
             return res;
         }
         private void ChangePersonalMessage(WLMPSMType PSMType, string[] MessageContent, string format, bool show)
@@ -168,6 +173,7 @@ namespace WLMGS
             COPYDATASTRUCT cds;
             string sBuffer;
             int Result = 0;
+            GCHandle pinnedBuffer, pinnedCds;
 
             StringBuilder sb = new StringBuilder("\\0");
 
@@ -197,7 +203,7 @@ namespace WLMGS
             sBuffer = sb.ToString();
 
             cds.dwData = 1351;
-            cds.lpData = VarPtr(sBuffer);
+            cds.lpData = VarPtr(sBuffer, out pinnedBuffer);
             cds.cbData = (sBuffer.Length * 2 + 2);
 
             do
@@ -205,9 +211,11 @@ namespace WLMGS
                 Result = FindWindowEx(0, Result, "MsnMsgrUIManager", null);
                 if (Result > 0)
                 {
-                    SendMessage(Result, WM_COPYDATA, 0, VarPtr(cds));
+                    SendMessage(Result, WM_COPYDATA, 0, VarPtr(cds, out pinnedCds));
+                    pinnedCds.Free();
                 }
             } while (Result != 0);
+            pinnedBuffer.Free();
         }
         public void setMessage(string greeting)
         {
