@@ -274,7 +274,10 @@ namespace WLMGS
             this.gamesDatabase = thepath + "\\GameDatabase.xml";
             this.detectedGames = thepath + "\\DetectedGames.xml";
         }
-        public void LoadGameConfig(string fileToLoad)
+        /// <summary>
+        /// Returns false when the load failed and the error was shown.
+        /// </summary>
+        public bool LoadGameConfig(string fileToLoad)
         {
             if (fileToLoad == "")
             {
@@ -283,9 +286,10 @@ namespace WLMGS
             // Emptied first so the table holds only the entries from this file, even if loading
             // fails partway.
             this.Clear();
+            XmlTextReader reader = null;
             try
             {
-                XmlTextReader reader = new XmlTextReader(fileToLoad);
+                reader = new XmlTextReader(fileToLoad);
                 // With no resolver, external DTDs and entities are never fetched.
                 reader.XmlResolver = null;
                 // The root must be <Games>. Otherwise the load throws and the catch below reports
@@ -320,11 +324,15 @@ namespace WLMGS
                     }
                 }
                 reader.Close();
+                return true;
             }
             catch (Exception ex)
             {
                 // Any error stops the load. Games added before the error stay in the table.
+                if (reader != null)
+                    reader.Close();
                 MessageBox.Show(ex.Message);
+                return false;
             }
         }
         /// <summary>
@@ -357,15 +365,14 @@ namespace WLMGS
         }
         /// <summary>
         /// Rescans from the bundled database. Only installed games survive, and the result is saved
-        /// as the detected list for the next start.
+        /// as the detected list for the next start. A scan that fails leaves the saved list as it was.
         /// </summary>
         public void FindGames()
         {
             this.Clear();
 
-            this.LoadGameConfig(this.gamesDatabase);
-
-            this.SaveGameConfig();
+            if (this.LoadGameConfig(this.gamesDatabase))
+                this.SaveGameConfig();
         }
         /// <summary>
         /// Any matching process exit clears the status, whichever game is currently shown.

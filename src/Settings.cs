@@ -14,8 +14,8 @@ namespace WLMGS
         }
 
         /// <summary>
-        /// Reruns detection, which replaces the table the watcher uses and rewrites
-        /// DetectedGames.xml, then rebuilds the list from the new table.
+        /// Reruns detection, which replaces the table the watcher uses and, when it succeeds,
+        /// rewrites DetectedGames.xml, then rebuilds the list from the new table.
         /// </summary>
         private void button2_Click(object sender, EventArgs e)
         {

@@ -138,8 +138,15 @@ namespace WLMGS.Tests
             GamesDetector next = new GamesDetector();
             next.LoadGameConfig("");
 
-            Assert.Equal(new[] { "Counter-Strike: Source|-game cstrike|/games", "Half-Life 2|-game hl2|/games" },
-                         next.games.Values.Cast<Game>().Select(g => g.gameName + "|" + g.cmdLine + "|" + g.location).OrderBy(s => s));
+            string[] expected = { "Counter-Strike: Source|-game cstrike|/games", "Half-Life 2|-game hl2|/games" };
+            Assert.Equal(expected, next.games.Values.Cast<Game>().Select(g => g.gameName + "|" + g.cmdLine + "|" + g.location).OrderBy(s => s));
+
+            // A detection that fails (Steam's key without its InstallPath) keeps the saved list.
+            Registry.LocalMachine.OpenSubKey(Steam, true).DeleteValue("InstallPath");
+            WhenShown(() => new GamesDetector().FindGames(), box => { });
+            Install(Steam);
+            next.LoadGameConfig("");
+            Assert.Equal(expected, next.games.Values.Cast<Game>().Select(g => g.gameName + "|" + g.cmdLine + "|" + g.location).OrderBy(s => s));
         }
 
         static void Install(params string[] keys)
