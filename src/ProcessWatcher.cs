@@ -46,9 +46,13 @@ namespace WLMGS
         {
             get { return (string)instance["Name"]; }
         }
+        /// <summary>
+        /// Empty when WMI cannot read it (another user's or a protected process), so it holds no
+        /// entry's CmdLine.
+        /// </summary>
         public string CommandLine
         {
-            get { return (string)instance["CommandLine"]; }
+            get { return (string)instance["CommandLine"] ?? ""; }
         }
     }
 }

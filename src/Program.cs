@@ -388,7 +388,7 @@ namespace WLMGS
                     // moves on to other entries with the same executable.
                     if (g.cmdLine != "")
                     {
-                        if (proc.CommandLine != null && proc.CommandLine.Contains(g.cmdLine))
+                        if (proc.CommandLine.Contains(g.cmdLine))
                         {
                             parent.ClearGame();
                             break;
@@ -416,7 +416,7 @@ namespace WLMGS
                 {
                     if (g.cmdLine != "")
                     {
-                        if (proc.CommandLine != null && proc.CommandLine.Contains(g.cmdLine))
+                        if (proc.CommandLine.Contains(g.cmdLine))
                         {
                             parent.SetGame(g.gameName);
                             break;
