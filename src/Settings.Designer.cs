@@ -41,7 +41,7 @@ namespace WLMGS
             this.btnDetect.TabIndex = 2;
             this.btnDetect.Text = "Detect Games";
             this.btnDetect.UseVisualStyleBackColor = true;
-            this.btnDetect.Click += new System.EventHandler(this.button2_Click);
+            this.btnDetect.Click += new System.EventHandler(this.btnDetect_Click);
             // 
             // label1
             // 

@@ -17,7 +17,7 @@ namespace WLMGS
         /// Reruns detection, which replaces the table the watcher uses and, when it succeeds,
         /// rewrites DetectedGames.xml, then rebuilds the list from the new table.
         /// </summary>
-        private void button2_Click(object sender, EventArgs e)
+        private void btnDetect_Click(object sender, EventArgs e)
         {
             this.gd.FindGames();
             this.lstGames.Items.Clear();
