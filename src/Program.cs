@@ -35,14 +35,12 @@ namespace WLMGS
             public int lpData;
         }
         /// <summary>
-        /// The address of o, pinned until the caller frees u.
+        /// The address of o, pinned until the caller frees handle.
         /// </summary>
-        private int VarPtr(object o, out GCHandle u)
+        private int VarPtr(object o, out GCHandle handle)
         {
-            int res;
-            u = GCHandle.Alloc(o, GCHandleType.Pinned);
-            res = u.AddrOfPinnedObject().ToInt32();
-            return res;
+            handle = GCHandle.Alloc(o, GCHandleType.Pinned);
+            return handle.AddrOfPinnedObject().ToInt32();
         }
         /// <summary>
         /// Builds the status buffer and sends it as WM_COPYDATA to every messenger UI window.
@@ -159,14 +157,12 @@ namespace WLMGS
             public int lpData;
         }
         /// <summary>
-        /// The address of o, pinned until the caller frees u.
+        /// The address of o, pinned until the caller frees handle.
         /// </summary>
-        private int VarPtr(object o, out GCHandle u)
+        private int VarPtr(object o, out GCHandle handle)
         {
-            int res;
-            u = GCHandle.Alloc(o, GCHandleType.Pinned);
-            res = u.AddrOfPinnedObject().ToInt32();
-            return res;
+            handle = GCHandle.Alloc(o, GCHandleType.Pinned);
+            return handle.AddrOfPinnedObject().ToInt32();
         }
         private void ChangePersonalMessage(WLMPSMType PSMType, string[] MessageContent, string format, bool show)
         {
