@@ -444,10 +444,10 @@ namespace WLMGS
         /// An empty string means matching uses the executable name alone.
         /// </summary>
         public string cmdLine = "";
-        public Game(string pn, string gn, string location, string regKey, string regValue)
+        public Game(string processName, string gameName, string location, string regKey, string regValue)
         {
-            processName = pn;
-            gameName = gn;
+            this.processName = processName;
+            this.gameName = gameName;
             this.location = location;
             this.regKey = regKey;
             this.regValue = regValue;
