@@ -58,7 +58,7 @@ namespace WLMGS
             // Each "\\0" in the source is a literal backslash followed by a zero, not a NUL, and
             // it acts as the field separator. Field order: category, show flag, "{0}" format,
             // artist, title, an empty field, then format. format is null, so it adds nothing.
-            sBuffer = "\\0Games\\0" + System.Math.Abs(Convert.ToInt32(r_bShow)) + "\\0" + LSTR_BYTE + "\\0" + r_sArtist + "\\0" + r_sTitle + "\\0\\0" + format + "\\0";
+            sBuffer = "\\0Games\\0" + Convert.ToInt32(r_bShow) + "\\0" + LSTR_BYTE + "\\0" + r_sArtist + "\\0" + r_sTitle + "\\0\\0" + format + "\\0";
 
             cds.dwData = 1351;
             cds.lpData = VarPtr(sBuffer, out pinnedBuffer);
@@ -187,7 +187,7 @@ namespace WLMGS
             }
 
             // The show flag becomes 1 or 0, followed by the format string.
-            sb.AppendFormat("\\0{0}\\0{1}", System.Math.Abs(Convert.ToInt32(show)), format);
+            sb.AppendFormat("\\0{0}\\0{1}", Convert.ToInt32(show), format);
 
             for (int i = 0; i < MessageContent.Length; i++)
             {
