@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using WLMGS;
 
 namespace WLMGS
 {
@@ -23,7 +22,7 @@ namespace WLMGS
             this.lstGames.Items.Clear();
             foreach (string k in this.gd.games.Keys)
             {
-                lstGames.Items.Add(((WLMGS.Game)this.gd.games[k]).gameName);
+                lstGames.Items.Add(((Game)this.gd.games[k]).gameName);
             }
         }
 
@@ -32,7 +31,7 @@ namespace WLMGS
             this.lstGames.Items.Clear();
             foreach (string k in this.gd.games.Keys)
             {
-                lstGames.Items.Add(((WLMGS.Game)this.gd.games[k]).gameName);
+                lstGames.Items.Add(((Game)this.gd.games[k]).gameName);
             }
         }
 
