@@ -319,16 +319,18 @@ namespace WLMGS
                         }
                     }
                 }
-                reader.Close();
                 return true;
             }
             catch (Exception ex)
             {
                 // Any error stops the load. Games added before the error stay in the table.
-                if (reader != null)
-                    reader.Close();
                 MessageBox.Show(ex.Message);
                 return false;
+            }
+            finally
+            {
+                if (reader != null)
+                    reader.Close();
             }
         }
         /// <summary>
